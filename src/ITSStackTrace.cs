@@ -1,0 +1,10 @@
+namespace CalnoLix
+{
+    /// <summary>
+    /// Sink that collects stack frames.
+    /// </summary>
+    public interface ITSStackTrace
+    {
+        void AddStackTrace(TSStackFrame variable);
+    }
+}
