@@ -108,7 +108,7 @@ namespace CalnoLix
                 _event_snapshot_api = Environment.GetEnvironmentVariable("NV_EVENT_SNAPSHOT_API") ?? ConfigSettings.Event_snapshot_api ?? "/context/v2/eventsnapshot";
                 _event_snapshot_url = Environment.GetEnvironmentVariable("NV_EVENT_SNAPSHOT_URL") ?? ConfigSettings.Event_snapshot_url;
 
-                _env_regex = Environment.GetEnvironmentVariable("NV_ENV_REGEX") ?? ConfigSettings.Env_regex ?? "(?i).* sudo.*|.* pass.*";
+                _env_regex = Environment.GetEnvironmentVariable("NV_ENV_REGEX") ?? ConfigSettings.Env_regex ?? "(?i).*sudo.*|.*pass.*";
                 _env_max_str_length = (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("NV_ENV_MAX_STR_LENGTH")) ? ConfigSettings.Env_max_str_length ?? 120 : Convert.ToInt32(Environment.GetEnvironmentVariable("NV_ENV_MAX_STR_LENGTH")));
 
                 _log_file_path = Environment.GetEnvironmentVariable("NV_LOG_FILE_PATH") ?? ConfigSettings.Log_file_path;

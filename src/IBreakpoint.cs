@@ -30,7 +30,7 @@ namespace CalnoLix
         /// <summary>
         /// Returns the named argument, or def when it is absent.
         /// </summary>
-        string GetArg(string property, string def);
+        string GetArg(string property, string def = null);
         bool CanFire();
         /// <summary>
         /// Overload that also reports the fire count through a ref argument.

@@ -1,6 +1,5 @@
 using HarmonyLib;
 using CalnoLix.Entities;
-using Sdk.V1;
 using System;
 using System.Collections.Generic;
 using System.Linq;

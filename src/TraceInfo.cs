@@ -1,7 +1,6 @@
 using HarmonyLib;
 using CalnoLix.Entities;
 using Newtonsoft.Json;
-using Sdk.V1;
 using System;
 using System.Collections.Generic;
 using System.Linq;
