@@ -62,9 +62,7 @@ namespace CalnoLix
                         if (delay > 0)
                         {
                             Logging.LogMessage(LogLevel.Information, string.Format("backing off {0}s", delay));
-                            // Task.Delay reads this number as milliseconds, although the log line
-                            // above reports it as seconds.
-                            await Task.Delay(delay);
+                            await Task.Delay(delay * 1000);
                         }
                     }
                 }

@@ -204,7 +204,7 @@ namespace CalnoLix
             if (delay > 0)
             {
                 Logging.LogMessage(LogLevel.Information, string.Format("backing off {0}s", delay));
-                await Task.Delay(delay); // backoff                
+                await Task.Delay(delay * 1000); // backoff                
             }
             // Re-enters state handling with the current state rather than reconnecting directly,
             // so a non-ready channel waits for a change first.

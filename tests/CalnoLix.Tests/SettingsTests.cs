@@ -8,6 +8,15 @@ namespace CalnoLix.Tests
     [Collection("Agent")]
     public class SettingsTests : IDisposable
     {
+        private readonly string apiUrl = Environment.GetEnvironmentVariable("NV_API_URL");
+        private readonly string grpcUrl = Environment.GetEnvironmentVariable("NV_GRPC_URL");
+
+        public SettingsTests()
+        {
+            Environment.SetEnvironmentVariable("NV_API_URL", null);
+            Environment.SetEnvironmentVariable("NV_GRPC_URL", null);
+        }
+
         private static IConfiguration Config(params string[] pairs)
         {
             var values = new Dictionary<string, string>();
@@ -52,6 +61,8 @@ namespace CalnoLix.Tests
         {
             Environment.SetEnvironmentVariable("NV_NAME", null);
             Environment.SetEnvironmentVariable("NV_GRPC_PORT", null);
+            Environment.SetEnvironmentVariable("NV_API_URL", apiUrl);
+            Environment.SetEnvironmentVariable("NV_GRPC_URL", grpcUrl);
             AgentFixture.LoadSettings();
         }
     }
