@@ -584,9 +584,7 @@ namespace CalnoLix
                 {
                     if (entry != null)
                     {
-                        // IndexOf returns the first equal entry, so duplicate entries get the same
-                        // index as their name.
-                        ProcessVariable(objectToAdd, mainObjectToAdd, new Variable { Name = list.IndexOf(entry).ToString(), Value = entry, Type = entry.GetType().ToString() }, ssf, context);
+                        ProcessVariable(objectToAdd, mainObjectToAdd, new Variable { Name = listsz.ToString(), Value = entry, Type = entry.GetType().ToString() }, ssf, context);
                         // Null entries neither get a variable nor count towards MaxCollectionSize.
                         if (++listsz >= context.MaxCollectionSize)
                         {

@@ -27,6 +27,15 @@ namespace CalnoLix
             // reference keeps the previous contents.
             _breakPoints = new List<IBreakpoint>();
 
+            // Each set is complete: tracepoints absent from it leave the patch map, and methods left
+            // with none are unpatched.
+            lock (PatchInfo._lockObject)
+            {
+                foreach (var patched in Patcher.PatchMap.Values)
+                    patched.RemoveAll((key, value) => !tempBreakpoints.Any(x => x.BreakpointId == key.BreakpointId));
+                PatchHelperMethods.PerformMethodUnpatchAccordingToPatchMapInformation(PatchInfo.harmony, Patcher.PatchMap);
+            }
+
             if (tempBreakpoints.Any())
             {
                 // The cast to Breakpoint throws InvalidCastException if the list holds any other
@@ -141,9 +150,6 @@ namespace CalnoLix
                     var currType = PatchHelperMethods.InitializeAssemblyType(nameSpace, className);
                     if (currType != null)
                     {
-                        // CurrentType is a single static, so the last type patched here is the one
-                        // the trace callback later reads for every breakpoint.
-                        TraceInfo.CurrentType = currType;
                         // Before patching, we should verify that it's valid,
                         // because if we're using the agent to verify a breakpoint
                         // even if invalid location we still create a breakpoint

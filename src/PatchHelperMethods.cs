@@ -522,7 +522,7 @@ namespace CalnoLix
             {
                 // Only patches owned by this Harmony ID are removed, so patches from other Harmony
                 // instances stay in place.
-                harmonyInstance.UnpatchAll("com.nerd.vision.tracepoints");
+                harmonyInstance.UnpatchAll(PatchInfo.patchId);
             }
             catch (Exception e)
             {

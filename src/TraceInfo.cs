@@ -12,7 +12,6 @@ namespace CalnoLix
     public class TraceInfo
     {
         public static MethodInfo GetTraceInfoCallBack = AccessTools.Method(typeof(TraceInfo), nameof(TraceInfo.GetTraceInfo));
-        public static Type CurrentType;
 
         /// <summary>
         /// Called from the injected IL. Work is serialized on the shared lock, and every exception
@@ -31,10 +30,13 @@ namespace CalnoLix
                     if (currentBreakpoint == null)
                         return;
 
+                    // The class of the tracepoint being hit, found the same way patching found it.
+                    var currentType = PatchHelperMethods.InitializeAssemblyType(currentBreakpoint.Args["namespace"], currentBreakpoint.Args["classname"]);
+
                     // Skipping one frame drops this method, so frame 0 is the patched method
                     // itself.
                     var stackTrace = new System.Diagnostics.StackTrace(1, true);
-                    var nvStackTrace = ProcessStackFrames(stackTrace, currentBreakpoint, CurrentType);
+                    var nvStackTrace = ProcessStackFrames(stackTrace, currentBreakpoint, currentType);
 
                     var newDepth = 1;
 
@@ -42,7 +44,7 @@ namespace CalnoLix
                     if (thisObject != null && (thisObject.GetType().Name.Contains("DisplayClass>__8") || thisObject.GetType().Name.Contains(">d__8") ||
                         thisObject.GetType().Name.Contains("<>c__DisplayClass8_0")))
                     {
-                        PatchHelperMethods.ProcessParametersFromAsyncMethod(CurrentType, thisObject, ref listOfCapturedVariables, ref newDepth);
+                        PatchHelperMethods.ProcessParametersFromAsyncMethod(currentType, thisObject, ref listOfCapturedVariables, ref newDepth);
                     }
                     else
                     {
@@ -50,8 +52,8 @@ namespace CalnoLix
                         PatchHelperMethods.ProcessParametersToVariables(MethodParameter.Parameters, currentBreakpoint.BreakpointId, parameters, ref listOfCapturedVariables, ref newDepth);
                     }
 
-                    PatchHelperMethods.ProcessClassFieldsToVariables(CurrentType, thisObject, ref listOfCapturedVariables, ref newDepth);
-                    PatchHelperMethods.ProcessClassPropertiesToVariables(CurrentType, thisObject, ref listOfCapturedVariables, ref newDepth);
+                    PatchHelperMethods.ProcessClassFieldsToVariables(currentType, thisObject, ref listOfCapturedVariables, ref newDepth);
+                    PatchHelperMethods.ProcessClassPropertiesToVariables(currentType, thisObject, ref listOfCapturedVariables, ref newDepth);
 
                     Breakpoint breakpointtemp = new Breakpoint(currentBreakpoint);
 
@@ -63,7 +65,7 @@ namespace CalnoLix
                        (currentBreakpoint.FireCount - BreakpointRegistry.fireCountBP[currentBreakpoint.BreakpointId] == 0))
                     {
                         // Remove the breakpoint from the list
-                        var method = Extensions.GetMethod(CurrentType, Patcher.PatchMap.First(x => x.Value.ContainsKey(currentBreakpoint)).Key.Name,
+                        var method = Extensions.GetMethod(currentType, Patcher.PatchMap.First(x => x.Value.ContainsKey(currentBreakpoint)).Key.Name,
                             MethodParameter.Parameters[currentBreakpoint.BreakpointId]);
                         if (Patcher.PatchMap.Any() && method != null)
                         {

@@ -17,9 +17,9 @@ namespace CalnoLix
         {
             // For some reason there is no constructory for CodeInstruction that takes a Label and an object
             var ret = new CodeInstruction(opcode, operand);
-            // A default KeyValuePair never equals null, so this branch runs on every call.
+            // A label is pending when ExtractPossibleLabel found one; a default pair has no Key.
             // AddLabelsToInstruction only sets labels when the new instruction has none.
-            if (PatchMethodsTemplates.branchToInstruction.Equals(null) == false)
+            if (PatchMethodsTemplates.branchToInstruction.Key != null)
             {
                 ret = AddLabelsToInstruction(ret);
                 PatchMethodsTemplates.branchToInstruction = new KeyValuePair<CodeInstruction, List<Label>>();
