@@ -116,6 +116,10 @@ namespace CalnoLix
                         }
                     }
                     evaluator.Variables = lnd;
+                    // The evaluator reads the keyword "this" as its Context, never as a variable,
+                    // so the grouped "this" members are handed to it as the Context too.
+                    if (lnd.ContainsKey("this"))
+                        evaluator.Context = lnd["this"];
 
                     //evaluate breakpoint condition
                     var condition = bp.Condition;

@@ -14,9 +14,8 @@ namespace CalnoLix
 
         /// <summary>
         /// Injects, before each instruction whose IL byte offset matches a breakpoint offset, a
-        /// call to GetTraceInfo(id, this, argsArray, localsArray). Offsets are matched in list
-        /// order against a forward walk, so they must be ascending, which follows from the
-        /// line-number sort in BreakpointsInfo.
+        /// call to GetTraceInfo(id, this, argsArray, localsArray) for every breakpoint at that
+        /// offset, so breakpoints that share a line each fire with their own id.
         /// </summary>
         public static IEnumerable<CodeInstruction> CalnoLixTranspiler(IEnumerable<CodeInstruction> instructions, ILGenerator generator, MethodBase original)
         {
@@ -27,26 +26,13 @@ namespace CalnoLix
             {
                 if(BreakpointTracePointOffset.Count > 0)
                 {
-                    var tracePointOffsets = new List<int>();
                     var parameters = original.GetParameters();
-
-                    foreach (var kvp in BreakpointTracePointOffset)
-                    {
-                        // The offset returned is -1 if the line provided by the user cannot be evaluated
-                        // This happens for blank lines, and in-line comments
-                        if (kvp.Value != -1)
-                            tracePointOffsets.Add(kvp.Value);
-                    }
-                            
-
-                    var i = 0;
 
                     foreach (var instruction in instructions)
                     {
-                        // Only one breakpoint is checked at a time (index i), so an offset that is
-                        // skipped, or a duplicate offset, stops all later breakpoints in this
-                        // method from matching.
-                        if (i < tracePointOffsets.Count && tracePointOffsets[i] == offset)
+                        // The offset is -1 if the line provided by the user cannot be evaluated
+                        // (blank lines, in-line comments), so such breakpoints never match.
+                        foreach (var breakPointId in BreakpointTracePointOffset.Where(x => x.Value == offset).Select(x => x.Key.BreakpointId).ToList())
                         {
                             // Labels on the target instruction are carried over to the first
                             // injected instruction, so branches that jumped to this line also run
@@ -56,8 +42,6 @@ namespace CalnoLix
                             var parameterIndex = 0;
                             var numberOfParameters = parameters.Count();
                             var intToEvalStack = 0;
-
-                            var breakPointId = BreakpointTracePointOffset.FirstOrDefault(x => x.Value == offset).Key.BreakpointId;
 
                             // When the locals table has any entry at all, this breakpoint's id
                             // must be in it, or the indexer throws KeyNotFoundException.
@@ -156,7 +140,6 @@ namespace CalnoLix
 
                             yield return TranspilerHelperMethods.NewCodeInstruction(OpCodes.Call, offset, TraceInfo.GetTraceInfoCallBack);
                             yield return TranspilerHelperMethods.NewCodeInstruction(OpCodes.Nop, offset);
-                            i++;
                         }
                         yield return instruction;
                         // Offsets count only the original instructions; injected ones are not

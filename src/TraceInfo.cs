@@ -108,9 +108,9 @@ namespace CalnoLix
                     var methodName = mb.Name;
                     methodName = methodName.Replace("DMD<", "");
                     // Patched method names are cleaned so frames show the source method name, e.g.
-                    // "DMD<Foo>_Patch0" becomes "Foo>", then "Foo" after the lambda handling
-                    // below.
-                    methodName = methodName.Contains("_Patch0") ? methodName.Substring(0, methodName.IndexOf("_Patch0")) : methodName;
+                    // Harmony's "Shop.Account.Deposit_Patch5" becomes "Deposit", for any patch
+                    // number.
+                    methodName = methodName.Contains("_Patch") ? methodName.Substring(0, methodName.LastIndexOf("_Patch")).Split('.').Last() : methodName;
 
                     var fileName = string.Empty;
                     var lineNumber = 0;

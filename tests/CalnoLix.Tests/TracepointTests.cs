@@ -15,7 +15,8 @@ namespace CalnoLix.Tests
         public void SnapshotHoldsLocalParameterThisAndWatchWhenConditionHolds()
         {
             Tracepoints.Send(
-                Tracepoints.On("snap-1", 14, "Demo", condition: "a > 1", watches: new Dictionary<string, string> { ["double"] = "sum * 2" }),
+                Tracepoints.On("snap-1", 14, "Demo", condition: "a > 1 && this.calls < 1",
+                    watches: new Dictionary<string, string> { ["double"] = "sum * 2", ["who"] = "this.Label" }),
                 Tracepoints.On("snap-other", 23, "Pricing"));
 
             var demo = new Demo();
@@ -30,24 +31,39 @@ namespace CalnoLix.Tests
             Assert.Contains("calls", members);
             Assert.Contains("Label", members);
             Assert.Equal("Demo", (string)vars["this"]["type"]);
-            var watch = snapshot["named_watches"].Single();
-            Assert.Equal("double", (string)watch["name"]);
-            Assert.Equal("30", (string)Tracepoints.Lookup(snapshot, watch["variables"][0])["value"]);
+            var watches = snapshot["named_watches"].ToDictionary(w => (string)w["name"], w => (string)Tracepoints.Lookup(snapshot, w["variables"][0])["value"]);
+            Assert.Equal("30", watches["double"]);
+            Assert.Equal("demo", watches["who"]);
+            Assert.Equal("Work", (string)snapshot["stacktrace"][0]["methodname"]);
             Assert.Equal("snap-1", (string)snapshot["breakpoint"]["breakpoint_id"]);
         }
 
         [Fact]
         public void LogPointWritesFormattedLineAndPostsItWithLogMsg()
         {
-            Tracepoints.Send(Tracepoints.On("log-1", 24, "Pricing", type: "log_point",
-                args: new Dictionary<string, string> { ["log_msg"] = "sum is {sum}, a={a} {nope}" }));
+            Tracepoints.Send(Tracepoints.On("log-1", 15, "Demo", type: "log_point",
+                args: new Dictionary<string, string> { ["log_msg"] = "sum is {sum}, a={a}, calls={this.calls} {nope}" }));
 
-            new Pricing().Total(2, 3);
+            new Demo().Work(2);
 
             var snapshot = Assert.Single(Tracepoints.Snapshots("log-1", 1));
-            Assert.Equal("sum is 5, a=2 {nope}", (string)snapshot["log_msg"]);
+            Assert.Equal("sum is 10, a=2, calls=1 {nope}", (string)snapshot["log_msg"]);
             string file = $"{ClientSettings.Log_point_file_path}\\Tests\\log_{DateTime.Now:yyyy-MM-dd}.txt";
-            Assert.Contains("|Information|sum is 5, a=2 {nope}|", File.ReadAllText(file));
+            Assert.Contains("|Information|sum is 10, a=2, calls=1 {nope}|", File.ReadAllText(file));
+        }
+
+        [Fact]
+        public void TracepointsSharingALineAndALaterOneInTheSameMethodAllFire()
+        {
+            Tracepoints.Send(Tracepoints.On("shared-a", 14, "Demo"),
+                Tracepoints.On("shared-b", 14, "Demo", type: "log_point", args: new Dictionary<string, string> { ["log_msg"] = "a={a}" }),
+                Tracepoints.On("shared-c", 15, "Demo"));
+
+            new Demo().Work(2);
+
+            Assert.Single(Tracepoints.Snapshots("shared-a", 1));
+            Assert.Equal("a=2", (string)Assert.Single(Tracepoints.Snapshots("shared-b", 1))["log_msg"]);
+            Assert.Single(Tracepoints.Snapshots("shared-c", 1));
         }
 
         [Fact]
