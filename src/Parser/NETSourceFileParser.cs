@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace CalnoLix.Parser
 {
@@ -11,6 +12,10 @@ namespace CalnoLix.Parser
     /// </summary>
     public class NETSourceFileParser : IParser
     {
+        // Two or more words, the last one (the name) followed by "(" or the line's end, and no
+        // statement or query keyword before the "(".
+        private const string MemberDeclaration = @"^\s*(?![^(]*\b(return|new|throw|await|else|yield|case|get|set|init|from|select|where|orderby|group|join|let|into|on)\b)([A-Za-z_][\w<>\[\],.?]*\s+)+[A-Za-z_][\w<>]*\s*(\(|$)";
+
         private string _methodName;
         private string _className;
         private string _namespaceName;
@@ -22,12 +27,12 @@ namespace CalnoLix.Parser
         public void Parse(string sourceFileName, int lineNumber)
         {
             // The source path is built from the parent of the working directory, with every "bin"
-            // and "Debug" substring removed, so the result depends on where the process is
+            // and "Debug" folder name removed, so the result depends on where the process is
             // started.
             string basePath = Path.GetDirectoryName(Environment.CurrentDirectory);
 
-            if(basePath.Contains("bin")) basePath = basePath.Replace("bin", "");
-            if (basePath.Contains("Debug")) basePath = basePath.Replace("Debug", "");
+            if(basePath.Contains("bin")) basePath = Regex.Replace(basePath, @"(?<=^|[\\/])bin(?=[\\/]|$)", "");
+            if (basePath.Contains("Debug")) basePath = Regex.Replace(basePath, @"(?<=^|[\\/])Debug(?=[\\/]|$)", "");
 
             basePath = basePath.Replace("\\\\", "");
             // Leading slashes are dropped so a path like "/src/A.cs" is joined as
@@ -52,15 +57,16 @@ namespace CalnoLix.Parser
                 // line.
                 var sortedmap = map.OrderByDescending(l => l.Key);
                 
-                // Find Method Name
+                // Find Method Name: the nearest member declaration above, with or without modifiers,
+                // such as "static int Total(int a = default(int))" or a property's "public int Count".
                 _methodName = sortedmap
                     .Where(
                         l => l.Key < lineNumber 
-                            && (l.Value.Contains("public") || l.Value.Contains("private"))
+                            && Regex.IsMatch(l.Value, MemberDeclaration) && !l.Value.TrimEnd().EndsWith(";")
                             && !(l.Value.Contains("class") || l.Value.Contains("namespace"))
                     )
                     .First()
-                    .Value.Trim().Split(new char[] { '(' }).Reverse().ToArray()[1].Split(' ').Reverse().First();
+                    .Value.Trim().Split(new char[] { '(' })[0].Trim().Split(' ').Last();
 
                 // Find Class Name
                 _className = sortedmap
@@ -68,7 +74,7 @@ namespace CalnoLix.Parser
                             l.Key < lineNumber &&
                             l.Value.Contains("class")
                     )
-                    .First().Value.Trim().Split(' ')[2];
+                    .First().Value.Trim().Split(' ').SkipWhile(w => w != "class").Skip(1).First();
 
                 // Find Namespace Name
                 _namespaceName = sortedmap
@@ -78,7 +84,7 @@ namespace CalnoLix.Parser
                         l.Value.Contains("namespace")
                     )
                     .First()
-                    .Value.Trim().Split(' ')[1];
+                    .Value.Trim().Split(' ')[1].TrimEnd(';');
             }
         }
     }

@@ -29,12 +29,30 @@ namespace CalnoLix.Tests
             File.WriteAllText(Path.GetDirectoryName(dir) + "\\Sample.cs", string.Join("\n",
                 "namespace Shop.Orders",
                 "{",
-                "    public class OrderService",
+                "    internal static class OrderService",
                 "    {",
-                "        public int Total(int price, int count)",
+                "        public static int Count",
+                "        {",
+                "            get",
+                "            {",
+                "                return 1;",
+                "            }",
+                "        }",
+                "",
+                "        public static int Total(int price, int count = default(int))",
                 "        {",
                 "            int total = price * count;",
                 "            return total;",
+                "        }",
+                "",
+                "        protected static int Tax(int total)",
+                "        {",
+                "            return total / 10;",
+                "        }",
+                "",
+                "        static int Default()",
+                "        {",
+                "            return 1;",
                 "        }",
                 "    }",
                 "}"));
@@ -42,11 +60,17 @@ namespace CalnoLix.Tests
             {
                 Environment.CurrentDirectory = dir;
                 var parser = new NETSourceFileParser();
-                parser.Parse("/Sample.cs", 7);
+                parser.Parse("/Sample.cs", 15);
 
                 Assert.Equal("Total", parser.MethodName);
                 Assert.Equal("OrderService", parser.ClassName);
                 Assert.Equal("Shop.Orders", parser.NamespaceName);
+                // A property accessor, and methods with other modifiers or none.
+                foreach (var (line, method) in new[] { (9, "Count"), (21, "Tax"), (26, "Default") })
+                {
+                    parser.Parse("/Sample.cs", line);
+                    Assert.Equal(method, parser.MethodName);
+                }
             }
             finally
             {
