@@ -47,7 +47,7 @@ namespace CalnoLix {
             srcType = otherBP.srcType;
             condition = otherBP.condition;
             watches = new List<Watch>(otherBP.watches);
-            args = new Dictionary<string, string>(otherBP.args);
+            args = otherBP.args != null ? new Dictionary<string, string>(otherBP.args) : null;
             filename = otherBP.filename;
             className = otherBP.className;
             maxVarDepth = otherBP.maxVarDepth;
@@ -227,7 +227,7 @@ namespace CalnoLix {
         }
 
         public string GetArg(String property, String def) {
-            if (args.ContainsKey(property)) {
+            if (args != null && args.ContainsKey(property)) {
                 var value = args[property];
                 if (value != null) {
                     return value;

@@ -186,6 +186,7 @@ namespace CalnoLix
                     Logging.LogMessage(LogLevel.Information, "hit generated");
 
                     AsyncPostFile(ts_file, bp, logMessage);
+                    bp.SetSuppressedCount(0);
                 }
                 catch (Exception ex)
                 {
@@ -193,9 +194,6 @@ namespace CalnoLix
                 }
                 finally
                 {
-                    // Runs on every path, including rate limited and condition false returns, so
-                    // the suppressed count is always reset after an attempt.
-                    bp.SetSuppressedCount(0);
                     firing.Value = false;
                 }
             }
@@ -589,11 +587,15 @@ namespace CalnoLix
                     if (entry != null)
                     {
                         ProcessVariable(objectToAdd, mainObjectToAdd, new Variable { Name = listsz.ToString(), Value = entry, Type = entry.GetType().ToString() }, ssf, context);
-                        // Null entries neither get a variable nor count towards MaxCollectionSize.
+                        // Null entries get no variable but keep their position.
                         if (++listsz >= context.MaxCollectionSize)
                         {
                             break;
                         }
+                    }
+                    else
+                    {
+                        listsz++;
                     }
                 }
             }
@@ -642,6 +644,10 @@ namespace CalnoLix
                             break;
                         }
                     }
+                    else
+                    {
+                        arrsz++;
+                    }
                 }
             }
             catch (Exception e)
@@ -654,11 +660,11 @@ namespace CalnoLix
         {
             try
             {
-                // Walks up to System.Object because GetFields with these flags does not return
-                // private fields declared on base types.
+                // Walks up to System.Object, taking each type's own fields, because GetFields does
+                // not return private fields declared on base types.
                 for (var currentType = varValue.GetType(); currentType != null; currentType = currentType.BaseType)
                 {
-                    var bfs = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+                    var bfs = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly;
                     var fieldInfos = currentType.GetFields(bfs);
                     if (fieldInfos == null || fieldInfos.Length == 0)
                         continue;
@@ -790,7 +796,8 @@ namespace CalnoLix
                 return logMsg;
 
             var logVars = new Dictionary<string, string>();
-            foreach (var s in sArray)
+            // A placeholder used more than once is evaluated once.
+            foreach (var s in sArray.Distinct())
             {
                 try
                 {
@@ -808,7 +815,7 @@ namespace CalnoLix
             }
 
             // The non-greedy pattern matches each placeholder separately, assuming it yields the
-            // same pieces as SubstringBetween; a repeated placeholder throws on its second Add.
+            // same pieces as SubstringBetween.
             var result = Regex.Replace(logMsg, @"\{.*?\}", match => logVars[match.Value]);
             return result;
         }

@@ -81,9 +81,8 @@ namespace CalnoLix {
             if (originalType == null)
                 return null;
 
-            // GetMethods() without flags sees only public methods, so non-public async methods are
-            // never found.
-            var methodInfos = originalType.GetMethods();
+            // Public and non-public methods are searched, as an async method may be private.
+            var methodInfos = originalType.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static);
             var info = methodInfos.Select(methodInfo => new {
                 methodInfo,
                 attr = methodInfo.GetCustomAttribute<AsyncStateMachineAttribute>()

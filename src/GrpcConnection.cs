@@ -77,12 +77,14 @@ namespace CalnoLix
             if (channel != null)
             {
                 // Loops until the channel is shut down; TryWaitForStateChangedAsync with no
-                // deadline returns only once the state differs from the one passed.
+                // deadline returns only once the state differs from the one passed, which is
+                // the state last seen after each change is handled.
                 while (channel.State != ChannelState.Shutdown)
                 {
                     if (await channel.TryWaitForStateChangedAsync(state).ConfigureAwait(false))
                     {
                         await OnChannelStateChanged(state);
+                        state = channel.State;
                     }
                 }
             }
@@ -151,9 +153,8 @@ namespace CalnoLix
                     // we will just try to reconnect...
                     Logging.LogMessage(LogLevel.Error, "onError - received from grpc service, reconnecting...", err.Message, err.StackTrace);
                     Cleanup();
-                    // After a reconnect attempt returns, execution still falls through to the
-                    // completion path below and reconnects again.
                     await Reconnect();
+                    return;
                 }
 
                 Logging.LogMessage(LogLevel.Information, "onCompleted - received from grpc service, reconnecting...");

@@ -29,7 +29,7 @@ namespace CalnoLix
         {
             try
             {
-                RegistryKey rk = Registry.LocalMachine.OpenSubKey(path);
+                using RegistryKey rk = Registry.LocalMachine.OpenSubKey(path);
                 if (rk == null) return "";
                 return (string)rk.GetValue(key);
             }
@@ -44,7 +44,7 @@ namespace CalnoLix
             {
                 // Adds a "Microsoft " prefix when absent and appends the service pack text if
                 // present.
-                return ((r.StartsWith("Microsoft")) ? "" : "Microsoft ") + r + ((csdver != "") ? " " + csdver : "");
+                return ((r.StartsWith("Microsoft")) ? "" : "Microsoft ") + r + ((!string.IsNullOrEmpty(csdver)) ? " " + csdver : "");
             }
             return "";
         }
@@ -65,16 +65,14 @@ namespace CalnoLix
                 }
             }
             catch { }
-            // Even when the query fails the prefix is added, so this never returns an empty
-            // string.
-            return ((result.StartsWith("Microsoft")) ? "" : "Microsoft ") + result;
+            // When the query fails the result stays empty, without the prefix.
+            return result == string.Empty ? result : ((result.StartsWith("Microsoft")) ? "" : "Microsoft ") + result;
         }
 
         public static string GetOSFullName()
         {
             string s = GetOSFriendlyName();
-            // Because the friendly name always has a prefix, this fallback is reached only if that
-            // name is null.
+            // The registry is tried when the friendly name is empty.
             if (string.IsNullOrEmpty(s)) s = GetOSName();
             return s;
         }

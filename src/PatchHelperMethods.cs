@@ -27,12 +27,11 @@ namespace CalnoLix
 
                     if (classType == null)
                     {
-                        var assemblies = AppDomain.CurrentDomain.GetAssemblies();
+                        // Dynamic assemblies are skipped, as their ExportedTypes can throw and the
+                        // catch below would end the whole lookup.
+                        var assemblies = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic);
                         foreach (var assembly in assemblies)
                         {
-                            // ExportedTypes can throw, for example for a dynamic assembly. The
-                            // catch below then returns null for the whole lookup instead of trying
-                            // the remaining assemblies.
                             var types = assembly.ExportedTypes.ToList();
                             foreach (var type in types)
                             {
@@ -203,8 +202,8 @@ namespace CalnoLix
                 try
                 {
                     // GetValue throws for indexers and for properties without a getter. Such
-                    // properties are dropped by the catch, and the GetGetMethod calls below rely
-                    // on that.
+                    // properties are dropped by the catch, and the GetGetMethod(true) calls below,
+                    // which also see non-public getters, rely on that.
                     var propertyValue = thisObject != null
                         ? prop.GetValue(thisObject)
                         : currentType != null
@@ -214,14 +213,14 @@ namespace CalnoLix
                     var propType = AccessTools.GetUnderlyingType(prop);
                     var newName = prop.Name;
 
-                    if (prop.GetGetMethod().IsStatic)
+                    if (prop.GetGetMethod(true).IsStatic)
                         newName = currentType.Name + "." + prop.Name;
                     else
                         newName = "this." + prop.Name;
 
                     // The rule is the same as for fields: static properties are always reported,
                     // and instance properties only when there is an instance.
-                    if ((thisObject == null && prop.GetGetMethod().IsStatic) || thisObject != null)
+                    if ((thisObject == null && prop.GetGetMethod(true).IsStatic) || thisObject != null)
                     {
                         allVariables.Add(new Variable
                         {
@@ -231,7 +230,7 @@ namespace CalnoLix
                             Hash = hashCodePro.ToString(),
                             Type = propType?.Name,
                             Scope = VariablesScope.Class,
-                            IsStatic = prop.GetGetMethod()
+                            IsStatic = prop.GetGetMethod(true)
                                 .IsStatic,
                             ClassType = currentType.Name
                         });
@@ -438,10 +437,10 @@ namespace CalnoLix
             var type = originalMethod.DeclaringType;
             if (type != null)
             {
-                // The method is looked up again by name alone. An overloaded name can make
-                // GetMethod throw AmbiguousMatchException, and a non-public method can give null,
-                // in which case only the first-line rule applies.
-                var methodInfo = type.GetMethod(originalMethod.Name);
+                // The method is looked up again by name and parameter types, so an overloaded
+                // name finds this overload. A non-public method gives null, in which case only the
+                // first-line rule applies.
+                var methodInfo = type.GetMethod(originalMethod.Name, originalMethod.GetParameters().Select(p => p.ParameterType).ToArray());
                 if (methodInfo != null)
                 {
                     var returnType = methodInfo.ReturnType;
@@ -543,12 +542,13 @@ namespace CalnoLix
             {
                 MetadataReaderProvider metadataReaderProvider = null;
                 // The PDB is reopened and parsed on every call, and the provider returned here is
-                // never disposed in this method.
+                // disposed when this method returns.
                 var metaDataInfo = GetPdbFileAndMetaDataReaderProviderFromAssemblyType(stackFrameType);
                 if (metaDataInfo != null)
                 {
                     metadataReaderProvider = metaDataInfo.FirstOrDefault().Value;
                 }
+                using var pdbProvider = metadataReaderProvider;
 
                 var assemblyModule = stackFrameType.Module;
                 var mOriginal = frame.GetMethod();
@@ -680,10 +680,10 @@ namespace CalnoLix
                                             metadataReader.GetDocument(sequencePoint.Document).Name));
 
                                     // Only the last '/'-separated segment of the requested path is
-                                    // compared, as a suffix of the full document path. A file with
-                                    // the same name in another folder can therefore match, and the
-                                    // first method in metadata order wins.
-                                    if (docName.EndsWith(patchInfoSourceFile.Split('/').Last()))
+                                    // compared, with the document's file name. A file with the same
+                                    // name in another folder can therefore match, and the first
+                                    // method in metadata order wins.
+                                    if (docName.Split('/', '\\').Last() == patchInfoSourceFile.Split('/').Last())
                                     {
                                         if (sequencePoint.StartLine == currentBreakpoint.LineNumber)
                                         {

@@ -20,8 +20,8 @@ namespace CalnoLix
         public static IEnumerable<CodeInstruction> CalnoLixTranspiler(IEnumerable<CodeInstruction> instructions, ILGenerator generator, MethodBase original)
         {
             var offset = 0;
-            // Methods missing from PatchMap, or with an empty map, get an empty instruction
-            // sequence back.
+            // Methods missing from PatchMap, or with an empty map, get their instructions back
+            // unchanged (see the end of this method).
             if (Patcher.PatchMap.TryGetValue(original, out var BreakpointTracePointOffset))
             {
                 if(BreakpointTracePointOffset.Count > 0)
@@ -113,9 +113,9 @@ namespace CalnoLix
                                 foreach (var mlv in locals)
                                 {
                                     yield return TranspilerHelperMethods.NewCodeInstruction(OpCodes.Ldc_I4_S, offset, intToEvalStackLocal);
-                                    // Local slot indices are taken as 0..n-1 in list order, so the
-                                    // locals list must hold every slot in declaration order.
-                                    yield return TranspilerHelperMethods.NewCodeInstruction(OpCodes.Ldloc_S, offset, localIndex);
+                                    // Each local is loaded from its own slot index, as the PDB gives
+                                    // it; the array keeps list order.
+                                    yield return TranspilerHelperMethods.NewCodeInstruction(OpCodes.Ldloc_S, offset, mlv.Index);
                                     // box value types
                                     if (mlv.Type.IsValueType)
                                     {
@@ -147,6 +147,11 @@ namespace CalnoLix
                         offset += TranspilerHelperMethods.GetSize(instruction);
                     }
                 }
+            }
+            if (BreakpointTracePointOffset == null || BreakpointTracePointOffset.Count == 0)
+            {
+                foreach (var instruction in instructions)
+                    yield return instruction;
             }
         }
     }

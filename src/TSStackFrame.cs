@@ -41,7 +41,7 @@ namespace CalnoLix {
         /// Returns the first variable with that name, or null when none matches.
         /// </summary>
         public TSVariable GetVariable(string name) {
-            return Variables.FirstOrDefault(x => x.Name == name);
+            return Variables?.FirstOrDefault(x => x.Name == name);
         }
 
         public List<TSVariable> GetVariables() {

@@ -33,7 +33,7 @@ namespace CalnoLix {
         }
 
         public TSVariable GetVariable(string name) {
-            return Children.FirstOrDefault(x => x.Name == name);
+            return Children?.FirstOrDefault(x => x.Name == name);
         }
 
         public List<TSVariable> GetVariables() {

@@ -29,7 +29,7 @@ namespace CalnoLix {
         /// First match by name or null; duplicate names after the first are unreachable here.
         /// </summary>
         public TSVariable GetVariable(string name) {
-            return Variables.FirstOrDefault(x => x.Name == name);
+            return Variables?.FirstOrDefault(x => x.Name == name);
         }
 
         public List<TSVariable> GetVariables() {

@@ -59,6 +59,7 @@ namespace CalnoLix
 
                     BreakpointRegistry.Hit(breakpointtemp, listOfCapturedVariables, nvStackTrace);
                     currentBreakpoint.SetLastFiredTime(breakpointtemp.LastFiredTime);
+                    currentBreakpoint.SetSuppressedCount(breakpointtemp.SuppressedCount);
 
                     // Remove breakpoint after first hit
                     if (!BreakpointRegistry.fireCountBP.ContainsKey(currentBreakpoint.BreakpointId) ||
@@ -110,7 +111,7 @@ namespace CalnoLix
                     // Patched method names are cleaned so frames show the source method name, e.g.
                     // Harmony's "Shop.Account.Deposit_Patch5" becomes "Deposit", for any patch
                     // number.
-                    methodName = methodName.Contains("_Patch") ? methodName.Substring(0, methodName.LastIndexOf("_Patch")).Split('.').Last() : methodName;
+                    methodName = methodName.Contains("_Patch") ? methodName.Substring(0, methodName.LastIndexOf("_Patch")).TrimEnd('>').Split('.').Last() : methodName;
 
                     var fileName = string.Empty;
                     var lineNumber = 0;

@@ -13,14 +13,14 @@ namespace CalnoLix.Tests
     public static class Tracepoints
     {
         public static Breakpoint On(string id, int line, string classname, string type = "snapshot", string condition = "",
-            Dictionary<string, string> watches = null, Dictionary<string, string> args = null)
+            Dictionary<string, string> watches = null, Dictionary<string, string> args = null, string file = "/tests/Targets.cs")
         {
             var allArgs = new Dictionary<string, string> { ["namespace"] = "CalnoLix.Tests", ["classname"] = classname, ["rate_limit"] = "1" };
             foreach (var arg in args ?? new Dictionary<string, string>())
                 allArgs[arg.Key] = arg.Value;
-            return new Breakpoint("/tests/Targets.cs", line, id, "ws-1", type).SetCondition(condition)
+            return new Breakpoint(file, line, id, "ws-1", type).SetCondition(condition)
                 .SetWatches((watches ?? new Dictionary<string, string>()).Select(w => new Watch(w.Key, w.Value)).ToList())
-                .SetArgs(allArgs).SetSrcType("csharp").SetFireCount(-1).SetFilename("/tests/Targets.cs");
+                .SetArgs(allArgs).SetSrcType("csharp").SetFireCount(-1).SetFilename(file);
         }
 
         public static void Send(params Breakpoint[] set)
@@ -48,6 +48,18 @@ namespace CalnoLix.Tests
         public static JObject Lookup(JObject snapshot, JToken variable)
         {
             return (JObject)snapshot["var_lookup"][(string)variable["id"]];
+        }
+
+        /// <summary>
+        /// How many of the process's open files are PDBs.
+        /// </summary>
+        public static int OpenPdbFiles()
+        {
+            return Directory.GetFiles("/proc/self/fd").Count(fd =>
+            {
+                try { return new FileInfo(fd).LinkTarget?.EndsWith(".pdb") == true; }
+                catch (IOException) { return false; }
+            });
         }
 
         /// <summary>
