@@ -611,11 +611,11 @@ namespace CalnoLix
                                     break;
                                 }
 
-                                // 16707566 is the start-line value the portable PDB format
+                                // HiddenLine is the start-line value the portable PDB format
                                 // reserves for hidden sequence points, which map to no source
                                 // line. Such points are skipped here so that the reported line is
                                 // always a real one.
-                                if (sequencePoint.StartLine != 16707566) // Filter out hidden breakpoints
+                                if (sequencePoint.StartLine != SequencePoint.HiddenLine) // Filter out hidden breakpoints
                                 {
                                     sPoint = sequencePoint;
                                 }
@@ -673,7 +673,7 @@ namespace CalnoLix
 
                             foreach (var sequencePoint in sequencePoints)
                             {
-                                if (sequencePoint.StartLine != 16707566) // Filter out hidden breakpoints
+                                if (sequencePoint.StartLine != SequencePoint.HiddenLine) // Filter out hidden breakpoints
                                 {
                                     var docName = Path.GetFullPath(
                                         metadataReader.GetString(
