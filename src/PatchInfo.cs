@@ -14,7 +14,7 @@ namespace CalnoLix
     public class PatchInfo
     {
         public static readonly object _lockObject = new object();
-        public static Harmony harmony = new Harmony("com.example.tracepoints");
+        public static Harmony harmony = new Harmony(patchId);
         public const string patchId = "com.example.tracepoints";
 
         public string SourceFile { get; set; }
