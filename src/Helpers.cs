@@ -25,12 +25,12 @@ namespace CalnoLix
 		}
 
 		/// <summary>
-		/// Delay grows as (2^attempt - 1) * 0.5 * multiplier, capped at maxDelayInMilliseconds;
+		/// Delay grows as (2^attempt - 1) * 0.5 * multiplier, capped at maxDelayInSeconds;
 		/// e.g. attempt 3, multiplier 100 gives 7 * 0.5 * 100 = 350.
 		/// </summary>
-		public static int GetBackoff(int attempt, long maxDelayInMilliseconds, double multiplier)
+		public static int GetBackoff(int attempt, long maxDelayInSeconds, double multiplier)
 		{
-			double val = Math.Round(Math.Min((Math.Pow(2, attempt) - 1) * 0.5 * multiplier, maxDelayInMilliseconds));
+			double val = Math.Round(Math.Min((Math.Pow(2, attempt) - 1) * 0.5 * multiplier, maxDelayInSeconds));
 			return Convert.ToInt32(val);
 		}
 

@@ -148,39 +148,39 @@ namespace CalnoLix
             // Compiler-generated auto-property backing fields are skipped here because the
             // property pass reports those values. The backing-field name trimming below therefore
             // never runs for these fields.
-            var props = currentType.GetRuntimeFields().Where(x => !x.Name.Contains("k__BackingField")).ToList();
-            foreach (var prop in props)
+            var fields = currentType.GetRuntimeFields().Where(x => !x.Name.Contains("k__BackingField")).ToList();
+            foreach (var field in fields)
             {
                 try
                 {
                     // When there is no instance, the Type object itself is passed as the target.
                     // Static fields ignore the target, and for instance fields the call throws and
                     // the field is skipped by the catch.
-                    var fieldValue = thisObject != null ? prop.GetValue(thisObject) :
-                        currentType != null ? prop.GetValue(currentType) : null;
-                    var hashCodePro = prop.GetHashCode();
-                    var propType = AccessTools.GetUnderlyingType(prop);
-                    var name = prop.Name;
-                    if (prop.Name.Contains("k__BackingField"))
-                        name = prop.Name.Substring(1, prop.Name.IndexOf('>') - 1);
+                    var fieldValue = thisObject != null ? field.GetValue(thisObject) :
+                        currentType != null ? field.GetValue(currentType) : null;
+                    var hashCode = field.GetHashCode();
+                    var fieldType = AccessTools.GetUnderlyingType(field);
+                    var name = field.Name;
+                    if (field.Name.Contains("k__BackingField"))
+                        name = field.Name.Substring(1, field.Name.IndexOf('>') - 1);
                     var newName = string.Empty;
-                    if (prop.IsStatic)
+                    if (field.IsStatic)
                         newName = currentType.Name + "." + name;
                     else
                         newName = "this." + name;
                     // Instance members are reported only when an instance exists. Static members
                     // are always reported.
-                    if ((thisObject == null && prop.IsStatic) || thisObject != null)
+                    if ((thisObject == null && field.IsStatic) || thisObject != null)
                     {
                         allVariables.Add(new Variable
                         {
                             Id = variableId,
                             Name = newName,
                             Value = fieldValue ?? null,
-                            Hash = hashCodePro.ToString(),
-                            Type = propType?.Name,
+                            Hash = hashCode.ToString(),
+                            Type = fieldType?.Name,
                             Scope = VariablesScope.Class,
-                            IsStatic = prop.IsStatic,
+                            IsStatic = field.IsStatic,
                             ClassType = currentType.Name
                         });
                         variableId++;
@@ -209,7 +209,7 @@ namespace CalnoLix
                         : currentType != null
                             ? prop.GetValue(currentType)
                             : null;
-                    var hashCodePro = prop.GetHashCode();
+                    var hashCode = prop.GetHashCode();
                     var propType = AccessTools.GetUnderlyingType(prop);
                     var newName = prop.Name;
 
@@ -227,7 +227,7 @@ namespace CalnoLix
                             Id = variableId,
                             Name = newName,
                             Value = propertyValue ?? null,
-                            Hash = hashCodePro.ToString(),
+                            Hash = hashCode.ToString(),
                             Type = propType?.Name,
                             Scope = VariablesScope.Class,
                             IsStatic = prop.GetGetMethod(true)
@@ -253,11 +253,11 @@ namespace CalnoLix
             // as parameters instead of the outer object's own fields.
             if (trObject.Fields().Where(x => x.Contains("<>8__1")).Any())
             {
-                var value = trObject.Fields().Where(x => x.Contains("<>8__1")).First();
-                var test = trObject.Field(value).GetValue();
-                trObject = Traverse.Create(test);
-                var field = trObject.Fields();
-                foreach (var subfield in field)
+                var closureFieldName = trObject.Fields().Where(x => x.Contains("<>8__1")).First();
+                var closure = trObject.Field(closureFieldName).GetValue();
+                trObject = Traverse.Create(closure);
+                var fieldNames = trObject.Fields();
+                foreach (var subfield in fieldNames)
                 {
                     try
                     {
@@ -266,12 +266,12 @@ namespace CalnoLix
                         var valueType = trObject.Field(subfield).GetValueType();
                         // Static status is read from the runtime type by name. If the field isn't
                         // found, it is reported as non-static.
-                        var field2 = test.GetType().GetField(subfield,
+                        var fieldInfo = closure.GetType().GetField(subfield,
                             BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public |
                             BindingFlags.Static);
                         var isStaticField = false;
-                        if (field2 != null)
-                            isStaticField = field2.IsStatic;
+                        if (fieldInfo != null)
+                            isStaticField = fieldInfo.IsStatic;
                         allVariables.Add(new Variable
                         {
                             Id = variableId,
@@ -292,20 +292,20 @@ namespace CalnoLix
             }
             else
             {
-                var field = trObject.Fields();
-                foreach (var item in field)
+                var fieldNames = trObject.Fields();
+                foreach (var item in fieldNames)
                 {
                     try
                     {
                         var fieldValue = trObject.Field(item).GetValue();
                         var hashCode = trObject.Field(item).GetHashCode();
                         var valueType = trObject.Field(item).GetValueType();
-                        var field2 = thisObject.GetType().GetField(item,
+                        var fieldInfo = thisObject.GetType().GetField(item,
                             BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public |
                             BindingFlags.Static);
                         var isStaticField = false;
-                        if (field2 != null)
-                            isStaticField = field2.IsStatic;
+                        if (fieldInfo != null)
+                            isStaticField = fieldInfo.IsStatic;
                         allVariables.Add(new Variable
                         {
                             Id = variableId,
@@ -360,14 +360,14 @@ namespace CalnoLix
             {
                 var index = 0;
 
-                foreach (var parameter in localVariables[breakpointId])
+                foreach (var localVariable in localVariables[breakpointId])
                 {
                     allVariables.Add(new Variable
                     {
                         Id = variableId,
-                        Hash = parameter.HashCode.ToString(),
-                        Name = parameter.Name,
-                        Type = parameter.Type.ToString(),
+                        Hash = localVariable.HashCode.ToString(),
+                        Name = localVariable.Name,
+                        Type = localVariable.Type.ToString(),
                         Scope = VariablesScope.Local,
                         Value = locals != null && locals.Any() ? locals[index] : 0
                     });

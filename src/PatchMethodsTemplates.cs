@@ -22,9 +22,9 @@ namespace CalnoLix
             var offset = 0;
             // Methods missing from PatchMap, or with an empty map, get their instructions back
             // unchanged (see the end of this method).
-            if (Patcher.PatchMap.TryGetValue(original, out var BreakpointTracePointOffset))
+            if (Patcher.PatchMap.TryGetValue(original, out var breakpointOffsets))
             {
-                if(BreakpointTracePointOffset.Count > 0)
+                if(breakpointOffsets.Count > 0)
                 {
                     var parameters = original.GetParameters();
 
@@ -32,7 +32,7 @@ namespace CalnoLix
                     {
                         // The offset is -1 if the line provided by the user cannot be evaluated
                         // (blank lines, in-line comments), so such breakpoints never match.
-                        foreach (var breakPointId in BreakpointTracePointOffset.Where(x => x.Value == offset).Select(x => x.Key.BreakpointId).ToList())
+                        foreach (var breakPointId in breakpointOffsets.Where(x => x.Value == offset).Select(x => x.Key.BreakpointId).ToList())
                         {
                             // Labels on the target instruction are carried over to the first
                             // injected instruction, so branches that jumped to this line also run
@@ -148,7 +148,7 @@ namespace CalnoLix
                     }
                 }
             }
-            if (BreakpointTracePointOffset == null || BreakpointTracePointOffset.Count == 0)
+            if (breakpointOffsets == null || breakpointOffsets.Count == 0)
             {
                 foreach (var instruction in instructions)
                     yield return instruction;

@@ -55,11 +55,11 @@ namespace CalnoLix
                     PatchHelperMethods.ProcessClassFieldsToVariables(currentType, thisObject, ref listOfCapturedVariables, ref newDepth);
                     PatchHelperMethods.ProcessClassPropertiesToVariables(currentType, thisObject, ref listOfCapturedVariables, ref newDepth);
 
-                    Breakpoint breakpointtemp = new Breakpoint(currentBreakpoint);
+                    Breakpoint breakpointCopy = new Breakpoint(currentBreakpoint);
 
-                    BreakpointRegistry.Hit(breakpointtemp, listOfCapturedVariables, nvStackTrace);
-                    currentBreakpoint.SetLastFiredTime(breakpointtemp.LastFiredTime);
-                    currentBreakpoint.SetSuppressedCount(breakpointtemp.SuppressedCount);
+                    BreakpointRegistry.Hit(breakpointCopy, listOfCapturedVariables, nvStackTrace);
+                    currentBreakpoint.SetLastFiredTime(breakpointCopy.LastFiredTime);
+                    currentBreakpoint.SetSuppressedCount(breakpointCopy.SuppressedCount);
 
                     // Remove breakpoint after first hit
                     if (!BreakpointRegistry.fireCountBP.ContainsKey(currentBreakpoint.BreakpointId) ||
