@@ -24,8 +24,7 @@ namespace CalnoLix
         /// </summary>
         private static string TrimByContext(string str, TSContext context)
         {
-            var length = str.Length;
-            if (length > context.MaxStringLength)
+            if (str.Length > context.MaxStringLength)
             {
                 return str.Substring(0, context.MaxStringLength);
             }
@@ -481,7 +480,7 @@ namespace CalnoLix
                         {
                             var thisID = Variable.GenerateId();
                             //STEP I. creating new lookup item for the object
-                            var lookupItem = new TSVarLookupItem { Type = vr.ClassType, Value = vr.ClassType, Hash = string.IsNullOrEmpty(vr.ClassType) ? (string)null : vr.ClassType.GetHashCode().ToString(), Id = thisID };
+                            var lookupItem = new TSVarLookupItem { Type = vr.ClassType, Value = vr.ClassType, Hash = string.IsNullOrEmpty(vr.ClassType) ? null : vr.ClassType.GetHashCode().ToString(), Id = thisID };
                             context.VarCount++;
                             context.VarMap[lookupItem.Value] = lookupItem.Id;
 
@@ -630,7 +629,7 @@ namespace CalnoLix
 
         private static void ProcessArray(ITSVariable objectToAdd, ITSVarLookupItem mainObjectToAdd, object varValue, SnapshotFilter ssf, TSContext context)
         {
-            var array = ((IEnumerable)varValue);
+            var array = (IEnumerable)varValue;
             try
             {
                 var arrsz = 0;
@@ -740,9 +739,8 @@ namespace CalnoLix
             if (args != null && args.Count > 0)
             {
                 bpToAdd.Args = new Dictionary<string, string>(args);
-                var sc = bp.SuppressedCount;
                 // The suppressed count is only reported when the breakpoint has other args.
-                bpToAdd.Args.Add("suppressed_count", sc.ToString());
+                bpToAdd.Args.Add("suppressed_count", bp.SuppressedCount.ToString());
             }
 
             objectToAdd.AddBreakpoint(bpToAdd);
@@ -816,8 +814,7 @@ namespace CalnoLix
 
             // The non-greedy pattern matches each placeholder separately, assuming it yields the
             // same pieces as SubstringBetween.
-            var result = Regex.Replace(logMsg, @"\{.*?\}", match => logVars[match.Value]);
-            return result;
+            return Regex.Replace(logMsg, @"\{.*?\}", match => logVars[match.Value]);
         }
     }
 }

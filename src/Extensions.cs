@@ -89,8 +89,7 @@ namespace CalnoLix {
             }).Where(i => i.attr != null && i.attr.StateMachineType == generatedType).Select(i => i.methodInfo);
             try {
                 // Single() throws on zero or several matches; both cases return null.
-                var foundInfo = info.Single();
-                return foundInfo;
+                return info.Single();
             }
             catch {
                 return null;

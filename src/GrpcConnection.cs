@@ -60,7 +60,7 @@ namespace CalnoLix
                 channel = new Channel(grpcUrl,grpcPort, new SslCredentials());
                 // Fire-and-forget: state changes are handled on the thread pool, so Connect
                 // returns before any stream opens.
-                var t = Task.Run(() => MonitorChannelStateAsync(ChannelState.Connecting));
+                Task.Run(() => MonitorChannelStateAsync(ChannelState.Connecting));
 			}
 
 			catch (Exception err)
@@ -130,8 +130,7 @@ namespace CalnoLix
                         var bpResponse = responseStream.Current;
                         foreach (var bp in bpResponse.Breakpoints)
                         {
-                            var brp = ProcessBreakpoint(bp);
-                            bpList.Add(brp);
+                            bpList.Add(ProcessBreakpoint(bp));
                         }
                         // clean up removed breakpoints
                         BreakpointRegistry.fireCountBP.RemoveAll((key, value) => !bpList.Select(x => x.BreakpointId).Contains(key));

@@ -47,7 +47,7 @@ namespace CalnoLix
 
 				//start the grpc connection in case the service is still there
 				var connection = new GrpcConnection();
-				var grpcStatus = connection.Connect();
+				connection.Connect();
 			}
 
         }

@@ -120,21 +120,13 @@ namespace CalnoLix
                 patch = new Dictionary<Breakpoint, int>();
             }
 
-            if (!patch.TryGetValue(currentBreakpoint, out var offset))
-            {
-                offset = 0;
-            }
-
-            offset = offSet;
-
             // A breakpoint is added only when no key with the same BreakpointId and LineNumber
-            // exists. A repeat call therefore keeps the offset recorded first, and the TryGetValue
-            // result above is overwritten without being used.
+            // exists. A repeat call therefore keeps the offset recorded first.
             if (
                 !patch.Keys
                     .Where(x => x.BreakpointId == currentBreakpoint.BreakpointId &&
                                 x.LineNumber == currentBreakpoint.LineNumber).Any())
-                patch[currentBreakpoint] = offset;
+                patch[currentBreakpoint] = offSet;
 
             // The map is rebuilt sorted by ascending offset and stored back, so consumers see the
             // breakpoints in IL order. Entries marked -1 for forbidden lines sort first.
@@ -176,7 +168,7 @@ namespace CalnoLix
                         {
                             Id = variableId,
                             Name = newName,
-                            Value = fieldValue ?? null,
+                            Value = fieldValue,
                             Hash = hashCode.ToString(),
                             Type = fieldType?.Name,
                             Scope = VariablesScope.Class,
@@ -226,7 +218,7 @@ namespace CalnoLix
                         {
                             Id = variableId,
                             Name = newName,
-                            Value = propertyValue ?? null,
+                            Value = propertyValue,
                             Hash = hashCode.ToString(),
                             Type = propType?.Name,
                             Scope = VariablesScope.Class,
@@ -276,7 +268,7 @@ namespace CalnoLix
                         {
                             Id = variableId,
                             Name = subfield,
-                            Value = fieldValue ?? null,
+                            Value = fieldValue,
                             Hash = hashCode.ToString(),
                             Type = valueType?.Name,
                             Scope = VariablesScope.Parametar,
@@ -310,7 +302,7 @@ namespace CalnoLix
                         {
                             Id = variableId,
                             Name = item,
-                            Value = fieldValue ?? null,
+                            Value = fieldValue,
                             Hash = hashCode.ToString(),
                             Type = valueType?.Name,
                             Scope = VariablesScope.Parametar,
@@ -403,20 +395,14 @@ namespace CalnoLix
                         // property reads below throw.
                         var locVar = mOriginal.GetMethodBody().LocalVariables
                             .FirstOrDefault(x => x.LocalIndex == lv.Index);
-                        var name = metadataReader.GetString(lv.Name);
-                        var index = lv.Index;
-                        var type = locVar.LocalType;
-                        var isPinned = locVar.IsPinned;
-                        var locVarString = locVar.ToString();
-                        var hashCode = locVar.GetHashCode();
                         methodLocalVariables.Add(new MethodLocalVariable
                         {
-                            Index = index,
-                            Name = name,
-                            Type = type,
-                            IsPinned = isPinned,
-                            LocVarString = locVarString,
-                            HashCode = hashCode
+                            Index = lv.Index,
+                            Name = metadataReader.GetString(lv.Name),
+                            Type = locVar.LocalType,
+                            IsPinned = locVar.IsPinned,
+                            LocVarString = locVar.ToString(),
+                            HashCode = locVar.GetHashCode()
                         });
                     }
                 }

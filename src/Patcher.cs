@@ -109,14 +109,12 @@ namespace CalnoLix
 					.Keys
 					.First(x => x.BreakpointId == patchInfo.currentBreakpoint.BreakpointId)
 					.IsPatched = true;
-					MethodInfo methodPatch = harmonyInstance.Patch(
+					return harmonyInstance.Patch(
 									 original: originalMethod,
 									 prefix: null,
 									 postfix: null,
 									 transpiler: new HarmonyMethod(methodInfoPatch)
 									 );
-
-					return methodPatch;
 				}
 				catch (Exception ex)
 				{

@@ -89,10 +89,9 @@ namespace CalnoLix
         {
             // Only breakpoints that are patched, not yet passed, and have a valid offset are
             // returned; anything else yields null.
-            var breakpoint = Patcher.PatchMap.FirstOrDefault(x => x.Value.Keys.Where(y => y.BreakpointId == bpId).Any()).Value != null ?
+            return Patcher.PatchMap.FirstOrDefault(x => x.Value.Keys.Where(y => y.BreakpointId == bpId).Any()).Value != null ?
                 Patcher.PatchMap.FirstOrDefault(x => x.Value.Keys.Where(y => y.BreakpointId == bpId).Any()).Value
                 .FirstOrDefault(z => z.Key.BreakpointId == bpId && z.Key.IsPatched && !z.Key.IsPassed && z.Value != -1).Key : null;
-            return breakpoint;
         }
 
         private static NVStackTrace ProcessStackFrames(System.Diagnostics.StackTrace st, Breakpoint currentBreakpoint, Type currentType)
