@@ -225,7 +225,7 @@ namespace CalnoLix
                 // Uptime is scaled by 1000 into a long, for example 12.345 becomes 12345.
                 ts_file.Ts = Convert.ToInt64(uptime * 1000);
 
-                //1. named watches 
+                //named watches
                 {
                     if (watches != null && watches.Count > 0)
                     {
@@ -243,7 +243,7 @@ namespace CalnoLix
                     }
                 }
 
-                //2. stack trace
+                //stack trace
                 {
                     if (!ssf.SkipStack)
                     {
@@ -479,28 +479,28 @@ namespace CalnoLix
 
                         {
                             var thisID = Variable.GenerateId();
-                            //STEP I. creating new lookup item for the object
+                            //creating new lookup item for the object
                             var lookupItem = new TSVarLookupItem { Type = vr.ClassType, Value = vr.ClassType, Hash = string.IsNullOrEmpty(vr.ClassType) ? null : vr.ClassType.GetHashCode().ToString(), Id = thisID };
                             context.VarCount++;
                             context.VarMap[lookupItem.Value] = lookupItem.Id;
 
-                            //STEP II. creating new 'this' variable and linking it to the lookup item
+                            //creating new 'this' variable and linking it to the lookup item
                             var thisVariable = new TSVariable { Id = thisID, Name = "this" };
 
-                            //STEP III linking this variable to the object
+                            //linking this variable to the object
                             objectToAdd.AddVariable(thisVariable);
 
-                            //STEP IV adding look-up item for the class object
+                            //adding look-up item for the class object
                             mainObjectToAdd.AddVarLookupItem(lookupItem);
                             // After the budget is passed the 'this' node stays but the current
                             // member is not attached to it.
                             if (context.VarCount > context.MaxVariables)
                                 return;
 
-                            //STEP V adding variable as a member of the class object
+                            //adding variable as a member of the class object
                             lookupItem.AddVariable(variable);
 
-                            //STEP VI adding look-up item for the variable of non-static class member
+                            //adding look-up item for the variable of non-static class member
                             if (vli != null)
                                 mainObjectToAdd.AddVarLookupItem(vli);
                         }
